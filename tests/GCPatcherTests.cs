@@ -101,6 +101,7 @@ public class JobTests
             Assert.Contains("[Warning:Native GC Patcher] [Auto] High Memory (4.1GB). Forced GC.", s.Log);
             s.Run("wait 0.5");
             Assert.Equal(0, s.Host.Counter);
+            Assert.Single(Regex.Matches(s.Log, "High Memory"));
         }
         finally
         {
@@ -256,7 +257,7 @@ public class RuleTests
     public void Slider_SavesOnlyMovesOverATenthRoundedToOneDecimal()
     {
         using var s = new Session();
-        s.Run("press ctrl+g", "click 599 385");
+        s.Run("press ctrl+g", "click 598 385");
         Assert.Contains("LimitGB = 16\n", s.Config);
         s.Run("click 461 385");
         Assert.Contains("LimitGB = 10\n", s.Config);
