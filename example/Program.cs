@@ -72,7 +72,7 @@ public sealed class Host : IDisposable
             case "wait" when numbers && n.Length == 1:
                 for (int i = (int)Math.Round(n[0] / FrameTime); i > 0; i--) Engine.RunFrame(FrameTime);
                 break;
-            case "press" when line.Trim() == "press ctrl+f" || line.Trim() == "press ctrl+g":
+            case "press" when words.Length == 2 && (words[1] == "ctrl+f" || words[1] == "ctrl+g"):
                 Input.Press(KeyCode.LeftControl, words[1] == "ctrl+f" ? KeyCode.F : KeyCode.G);
                 Engine.RunFrame(FrameTime);
                 break;
