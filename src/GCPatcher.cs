@@ -58,8 +58,7 @@ namespace NativeGCPatcher
             // systemMemorySize is in MB, and integer division truncates. For example, 16,300 MB
             // gives 15 GB, which sets the limit cap at 7.5 GB.
             _systemRamGB = SystemInfo.systemMemorySize / 1024;
-            float halfRam = _systemRamGB / 2.0f;
-            _maxLimit = halfRam;
+            _maxLimit = _systemRamGB / 2.0f;
             _minLimit = 4f;
             // On machines with under 8 GB, the minimum is lowered to match half of RAM, so the
             // range stays valid.
