@@ -147,13 +147,13 @@ namespace NativeGCPatcher
 
                 foreach (int i in matches)
                 {
-                    bool isEnableWrapper = false;
+                    bool isDisableWrapper = false;
                     // A hit is kept only if a call sits just before it, either an indirect call
                     // six bytes back or a direct call five bytes back.
-                    if (i >= 6 && bytes[i - 6] == 0xFF && bytes[i - 5] == 0x15) isEnableWrapper = true;
-                    else if (i >= 5 && bytes[i - 5] == 0xE8) isEnableWrapper = true;
+                    if (i >= 6 && bytes[i - 6] == 0xFF && bytes[i - 5] == 0x15) isDisableWrapper = true;
+                    else if (i >= 5 && bytes[i - 5] == 0xE8) isDisableWrapper = true;
 
-                    if (!isEnableWrapper) continue;
+                    if (!isDisableWrapper) continue;
                     if (!IsEnableFunctionNearby(bytes, i)) continue;
 
                     long baseAddr = module.BaseAddress.ToInt64();
