@@ -1,4 +1,4 @@
-// One test a job of ../shared/jobs.md, then the rules they rest on: each a user's session on
+// One test for each job of the plug-in, then the rules they rest on: each a user's session on
 // the example host, read from the screen, the log, the config file and GC_dont_gc.
 using System;
 using System.IO;
